@@ -133,7 +133,7 @@ internal class Dialogo : Form
                 using (var br = new LinearGradientBrush(top.ClientRectangle, Vista.C(luz ? 0xEAE2FF : 0x321555, 255), Vista.C(luz ? 0xDFEFFF : 0x0E1B45, 255), 10)) g.FillRectangle(br, top.ClientRectangle);
             TextRenderer.DrawText(g, "ObviBex   /   Paga a Tiempo", logo, new Point(17, 10), glass ? muted : Vista.C(luz ? 0x6630BC : 0xDABAFF, 255));
             TextRenderer.DrawText(g, titulo, title, new Point(16, H + 14), texto);
-            using (var br = new LinearGradientBrush(top.ClientRectangle, Vista.C(glass ? 0x719DC3 : 0xC638FF, 255), Vista.C(glass ? 0x96DCFA : 0x29CCFF, 255), 0))
+            using (var br = new LinearGradientBrush(top.ClientRectangle, Vista.C(glass ? 0x719DC3 : 0xC638FF, 255), Vista.C(glass ? 0x96DCFA : 0x29CCFF, 255), 0f))
                 g.FillRectangle(br, 0, top.Height - 2, w, glass ? 1 : 2);
         };
         // Arrastrar la ventana desde la cabecera.
