@@ -30,7 +30,7 @@ using System.Text;
 
 class Widget : Form {
     static readonly Version LocalGX = new Version(Assembly.GetExecutingAssembly().GetName().Version.ToString(3));
-    const string InicioGX = "https://updates.example/";
+    static readonly string InicioGX = System.Configuration.ConfigurationManager.AppSettings["InicioGX"] ?? "https://updates.example/";
     const string Titulo = "ObviBex - Paga a Tiempo";
     /// <summary>
     /// Manifest shape deserialized by JavaScriptSerializer; property names must match the JSON keys
@@ -48,7 +48,7 @@ class Widget : Form {
     static Publicacion VerificarGX(string json) {
         Publicacion p = new JavaScriptSerializer { MaxJsonLength = 8192 }.Deserialize<Publicacion>(json);
         if (p == null || !Regex.IsMatch(p.version ?? "", @"\A[0-9]{1,5}\.[0-9]{1,5}\.[0-9]{1,5}\z")
-            || p.url != "https://updates.example/paga/paga-" + p.version + ".exe"
+            || p.url != InicioGX + "paga/paga-" + p.version + ".exe"
             || !Regex.IsMatch(p.sha256 ?? "", @"\A[a-f0-9]{64}\z"))
             throw new InvalidDataException();
         using (var pem = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("GXUpdatePublicKey")))
@@ -109,7 +109,7 @@ class Widget : Form {
         try {
             // The manifest is fetched off the UI thread, capped at 8192 bytes to match the
             // serializer's MaxJsonLength.
-            string json = await Task.Run(() => System.Text.Encoding.UTF8.GetString(LeerGX("https://updates.example/api/paga/updates", 8192)));
+            string json = await Task.Run(() => System.Text.Encoding.UTF8.GetString(LeerGX(InicioGX + "api/paga/updates", 8192)));
             Publicacion p = VerificarGX(json);
             // After each await the form may have closed or be closing, so work stops when it is
             // disposed or listo is false.
@@ -636,7 +636,7 @@ class Widget : Form {
             // p.
             Registro r = obj as Registro; Pago p = r != null ? r.antes : obj as Pago;
             switch (a) {
-                case "gxweb": Process.Start(new ProcessStartInfo("https://updates.example/apps/") { UseShellExecute = true }); return;
+                case "gxweb": Process.Start(new ProcessStartInfo(InicioGX + "apps/") { UseShellExecute = true }); return;
                 case "gxupdate": BuscarGX(true); return;
                 case "resumen": Resumen(); return;
                 case "privado": s.privado = !s.privado; break;
