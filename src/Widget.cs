@@ -136,6 +136,8 @@ class Widget : Form {
                 // The installer is a copy of the running executable, which lets InstalarGX compare
                 // the target's hash with its own.
                 File.Copy(Application.ExecutablePath, helper);
+                // The installer reads the same settings (InicioGX) from a copy of the .config.
+                if (File.Exists(Application.ExecutablePath + ".config")) File.Copy(Application.ExecutablePath + ".config", helper + ".config");
                 // Data is saved before handing off. If saving fails the update stops and this
                 // instance keeps running.
                 Posicion(); if (!Guardar()) return;
@@ -146,7 +148,8 @@ class Widget : Form {
                     Process.Start(new ProcessStartInfo(helper, "--gx-install " + self.Id + " " + self.StartTime.ToUniversalTime().Ticks + " \"" + Path.GetFileName(Application.ExecutablePath) + "\"") { UseShellExecute = false, WorkingDirectory = dir });
                 }
                 // Clearing listo first makes FormClosing skip its second save and confirmation.
-                listo = false; Close();
+                // Mono ignores Close on a disabled form, so the form is enabled first.
+                listo = false; Enabled = true; Close();
             } finally { if (!IsDisposed) Enabled = true; }
         } catch (Exception e) { if (manual && !IsDisposed) MessageBox.Show(this, "No se pudo completar la actualización. Puedes seguir usando tu versión.\n" + e.Message, Titulo); }
         finally { buscandoGX = false; }
@@ -166,8 +169,9 @@ class Widget : Form {
             if (args.Length != 4 || !Regex.IsMatch(current.Name, @"\A\.gx-paga-[a-f0-9]{32}\z") || Path.GetFileName(args[3]) != args[3] || !args[3].EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) return;
             string target = Path.Combine(current.Parent.FullName, args[3]), next = Path.Combine(current.FullName, "nuevo.exe");
             // If the pid belongs to a process with a different start time, or the old instance
-            // does not exit within 30 s, nothing is installed.
-            try { using (Process old = Process.GetProcessById(int.Parse(args[1]))) { if (old.StartTime.ToUniversalTime().Ticks != long.Parse(args[2]) || !old.WaitForExit(30000)) return; } }
+            // does not exit within 30 s, nothing is installed. Start times are compared to the second
+            // and exit is polled, as Mono reads start times with jitter and cannot wait on a non-child.
+            try { using (Process old = Process.GetProcessById(int.Parse(args[1]))) { if (old.StartTime.ToUniversalTime().Ticks / TimeSpan.TicksPerSecond != long.Parse(args[2]) / TimeSpan.TicksPerSecond || !System.Threading.SpinWait.SpinUntil(() => old.HasExited, 30000)) return; } }
             catch (ArgumentException) { }
             // The helper is a copy of the executable that launched it, so equal SHA-256 hashes
             // show the target is still that same executable.
