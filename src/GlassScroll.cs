@@ -59,6 +59,7 @@ internal class GlassScroll : Superficie, IMessageFilter
         viewport.Controls.Add(content); Controls.Add(viewport); Controls.Add(rail);
         content.ControlAdded += delegate(Object o, ControlEventArgs e)
             { Watch(e.Control); Reflow(); };
+        foreach (Control k in content.Controls) Watch(k);
         content.ControlRemoved += delegate { Reflow(); };
         viewport.SizeChanged += delegate { Reflow(); };
         // Reflow's SetBounds raises Layout again; the layouting flag stops that loop.

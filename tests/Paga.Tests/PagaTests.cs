@@ -236,3 +236,21 @@ public class ActualizacionTests
         Assert.Throws<InvalidDataException>(() => Llamar("ComprobarGX", new Widget.Publicacion { version = "3.3.2", sha256 = Sha(actual) }, actual));
     }
 }
+
+public class GlassScrollTests
+{
+    [Test]
+    public void EnfocarUnCampoQueYaEstabaEnLaListaLoTraeALaVista()
+    {
+        var lista = new System.Windows.Forms.FlowLayoutPanel { FlowDirection = System.Windows.Forms.FlowDirection.TopDown };
+        var campos = Enumerable.Range(0, 20).Select(i => new System.Windows.Forms.TextBox()).ToArray();
+        lista.Controls.AddRange(campos);
+        using (var f = new System.Windows.Forms.Form { Width = 300, Height = 200 })
+        {
+            f.Controls.Add(new GlassScroll(lista, 280, true));
+            f.Show(); System.Windows.Forms.Application.DoEvents();
+            f.ActiveControl = campos[19];
+            Assert.Less(lista.Top, 0);
+        }
+    }
+}
