@@ -629,14 +629,14 @@ internal class Dialogo : Form
                 }
                 p.moneda = moneda.Text.Trim().ToUpperInvariant();
                 if (icon.SelectedIndex == 8 && p.imagen == null) throw new Exception("Importa una imagen.");
-                // Generic icons keep their index, services store icono 0 plus their key, and any
-                // choice other than 8 drops the imported picture.
-                if (icon.SelectedIndex != 8) { p.icono = icon.SelectedIndex < 8 ? icon.SelectedIndex : 0; p.imagen = null; }
+                // Generic icons keep their index and services store icono 0 plus their key. Any
+                // choice other than 8 drops the imported picture, but only once Save succeeds.
+                if (icon.SelectedIndex != 8) p.icono = icon.SelectedIndex < 8 ? icon.SelectedIndex : 0;
                 p.servicio = icon.SelectedIndex >= 9 ? servicios[icon.SelectedIndex - 9].clave : null;
                 p.corte = tarjeta.Checked ? (int)corte.Value : 0;
                 p.ultimos = tarjeta.Checked ? ult.Text.Trim() : null;
                 p.minimo = 0;
-                if (tarjeta.Checked && !decimal.TryParse(minimo.Text.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out p.minimo))
+                if (tarjeta.Checked && !decimal.TryParse(minimo.Text.Trim().Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out p.minimo))
                     throw new Exception("Revisa el pago mínimo.");
                 // A null importe makes the lifted comparison false, so a card always needs a
                 // positive amount.
@@ -667,6 +667,7 @@ internal class Dialogo : Form
                 // Validar runs last, so anything it throws is also shown by Seguro and keeps the
                 // dialog open.
                 p.Validar();
+                if (icon.SelectedIndex != 8) p.imagen = null;
                 d.DialogResult = DialogResult.OK;
             });
             // Returns the edited copy only when Save completed; otherwise null.
