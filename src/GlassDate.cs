@@ -27,6 +27,11 @@ internal class GlassDate : Superficie
 	/// Non-null only while a drop-down is showing; Open sets it and the Closed handler clears it.
 	/// </summary>
 	private ToolStripDropDown popup;
+	/// <summary>
+	/// Set when a press on the button closed the drop-down, so the Click that follows that press
+	/// does not open it again; MouseUp clears it.
+	/// </summary>
+	private bool dismissed;
 
 	public DateTime Value
 	{
@@ -63,7 +68,8 @@ internal class GlassDate : Superficie
 		Controls.Add(input); Controls.Add(calendar); Value = value;
 		// Focus changes repaint the frame because OnPaint passes ContainsFocus to it.
 		input.Enter += delegate { Invalidate(); }; input.Leave += delegate { Invalidate(); };
-		calendar.Click += delegate { Open(); };
+		calendar.Click += delegate { if (!dismissed) Open(); };
+		calendar.MouseUp += delegate { dismissed = false; };
 		input.KeyDown += delegate(object o, KeyEventArgs e) { if ((e.Alt && e.KeyCode == Keys.Down) || e.KeyCode == Keys.F4) { e.Handled = true; e.SuppressKeyPress = true; Open(); } };
 	}
 
@@ -99,7 +105,9 @@ internal class GlassDate : Superficie
 		calendar.DateSelected += delegate(object o, DateRangeEventArgs e) { Value = e.Start; menu.Close(); input.Focus(); };
 		// Disposal is queued with BeginInvoke so the menu is not disposed inside its own Closed
 		// event.
-		menu.Closed += delegate { popup = null; if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(menu.Dispose)); else menu.Dispose(); };
+		menu.Closed += delegate(object o, ToolStripDropDownClosedEventArgs e) { popup = null;
+			dismissed = e.CloseReason == ToolStripDropDownCloseReason.AppClicked && this.calendar.RectangleToScreen(this.calendar.ClientRectangle).Contains(MousePosition);
+			if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(menu.Dispose)); else menu.Dispose(); };
 		menu.Show(this, new Point(0, Height + 2));
 	}
 
