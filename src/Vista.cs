@@ -406,8 +406,8 @@ public class Vista
 				Hit("gxweb", width - 76, 76, 62, 24);
 
 				// ── Tarjeta Inicio ─────────────────────────────────────
-				if (liquid) Lente(14, 120, width - 28, 69, 21, 8309759); else
-				Panel(14, 120, width - 28, 69, 15, luz ? 0xffffff : 2565725,
+				if (liquid) Lente(14, 120, width - 28, 69, 21, 0x7ecbff); else
+				Panel(14, 120, width - 28, 69, 15, luz ? 0xffffff : 0x27265d,
 					luz ? 0xdcdcfc : 0x0d1235,
 					glass ? Capa(175) : 255, mora);
 				if (glass && !liquid)
@@ -490,20 +490,19 @@ public class Vista
 			// leaving room for the tab bar.
 			finLista = height - (tres ? 57 : 82);
 
-			var rc = s.recordatorios;
 			// Page 1 includes paid items; other pages show only unpaid ones. Unpaid items sort
 			// first, then by fecha, then by nombre. The three-item cut depends on s.tres alone,
 			// not on the automatic compact layout.
-			var @as = (from p in rc where pagina == 1 || !p.pagado orderby p.pagado, p.fecha, p.nombre select p).ToList();
-			if (s.tres && pagina == 0) @as = @as.Take(3).ToList();
-			int by = pagina == 2 ? s.historial.Count : @as.Count;
-			float cb = tres ? 63 : 81;
+			var visibles = (from p in s.recordatorios where pagina == 1 || !p.pagado orderby p.pagado, p.fecha, p.nombre select p).ToList();
+			if (s.tres && pagina == 0) visibles = visibles.Take(3).ToList();
+			int filas = pagina == 2 ? s.historial.Count : visibles.Count;
+			float fila = tres ? 63 : 81;
 			// max is the content height beyond the viewport. For example, 10 rows of 81 in a 300
 			// viewport give max 510. If everything fits, max is 0 and scroll becomes 0.
-			max = Math.Max(0, by * cb - (finLista - bordeLista)); scroll = Math.Min(max, Math.Max(0, scroll));
-			Drawing.Drawing2D.GraphicsState cl = g.Save();
+			max = Math.Max(0, filas * fila - (finLista - bordeLista)); scroll = Math.Min(max, Math.Max(0, scroll));
+			Drawing.Drawing2D.GraphicsState estado = g.Save();
 			g.SetClip(new Drawing.RectangleF(7, bordeLista, width - 14, finLista - bordeLista));
-			if (by == 0)
+			if (filas == 0)
 			{
 				float c = (finLista + bordeLista) / 2f;
 				Icon(pagina == 2 ? 10 : 0, width / 2 - 19, c - 41, 38, mora);
@@ -511,19 +510,19 @@ public class Vista
 					s.recordatorios.Count == 0 ? "Agrega tu primer recordatorio" : "Estás al día",
 					10, c + 4, width - 20, 30, 16, gris, true, 1);
 			}
-			// Only rows that reach the viewport are drawn. The loop starts at floor(scroll/cb) and
-			// stops at the first row below finLista. For example, scroll 170 with cb 81 starts at
+			// Only rows that reach the viewport are drawn. The loop starts at floor(scroll/fila) and
+			// stops at the first row below finLista. For example, scroll 170 with fila 81 starts at
 			// row 2, whose top is 6 above bordeLista and clipped.
-			for (int i = (int)(scroll / cb); i < by; i++)
+			for (int i = (int)(scroll / fila); i < filas; i++)
 			{
-				float yy = bordeLista + cb * i - scroll + 2;
+				float yy = bordeLista + fila * i - scroll + 2;
 				if (yy >= finLista) break;
 				// History is shown newest first. The card draws the Pago held in r.antes, with r
 				// marking it as a record.
 				Registro r = pagina == 2 ? s.historial[s.historial.Count - 1 - i] : null;
-				Tarjeta(r == null ? @as[i] : r.antes, r, yy, cb - 8, tres);
+				Tarjeta(r == null ? visibles[i] : r.antes, r, yy, fila - 8, tres);
 			}
-			g.Restore(cl);
+			g.Restore(estado);
 			if (max > 0)
 			{
 				// Thumb length is len×len/(max+len), the viewport's share of the content, with a
@@ -537,7 +536,7 @@ public class Vista
 
 			// ── Navegación inferior ────────────────────────────────────
 			float shelf = finLista + 6, barH = height - shelf - 12;
-			if (liquid) Lente(14, shelf, width - 28, barH, barH / 2, 8309759); else
+			if (liquid) Lente(14, shelf, width - 28, barH, barH / 2, 0x7ecbff); else
 			Panel(14, shelf, width - 28, barH, 15, luz ? 0xffffff : 0x111e48, luz ? 0xf9f5ff : 0x240f45,
 				Capa(199), mora);
 			// Four equal tabs share width-36. Each Hit carries its tab index as the payload.
@@ -611,7 +610,7 @@ public class Vista
 		// after the 44-pixel icon, or at 11 in mini cards.
 		float width = ancho - 28, x = 14, right = x + width, div = x + width * .52f;
 		float left = x + (mini ? 11 : 61);
-		if (liquid) Lente(x, y, width, h, 21, 8309759); else
+		if (liquid) Lente(x, y, width, h, 21, 0x7ecbff); else
 		Panel(x, y, width, h, 14, luz ? 0xffffff : 0x131937, luz ? 0xf5f7ff : 0x231540,
 			glass ? Capa(212) : 255, mora);
 
