@@ -444,19 +444,19 @@ internal class Dialogo : Form
             var g = e.Graphics;
             if (glass) GlassUI.Lens(g, p.ClientRectangle, luz, false, false);
             else Caja(g, p.ClientRectangle, Vista.C(luz ? 0xE4EEFF : 0x122753, 255), Vista.C(luz ? 0xF1E6FF : 0x31144D, 255), Vista.C(luz ? 0xB39DE9 : 0x68569E, 255));
-            // x is the text width. Paid and pending each get half of it, side by side.
-            int x = p.Width - 32;
-            Action<string, Font, int, int, int, Color> t = (s, u, xx, y, w1, c) =>
-                TextRenderer.DrawText(g, s, u, new Rectangle(16 + xx, y, w1, u.Height + 3), c, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
-            t("DISPONIBLE", small, 0, 10, x, muted);
+            // w is the text width. Paid and pending each get half of it, side by side.
+            int w = p.Width - 32;
+            Action<string, Font, int, int, int, Color> t = (s, fuente, x, y, largo, c) =>
+                TextRenderer.DrawText(g, s, fuente, new Rectangle(16 + x, y, largo, fuente.Height + 3), c, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+            t("DISPONIBLE", small, 0, 10, w, muted);
             // If the large amount would be wider than the card, it falls back to the normal font.
             // A deficit is drawn in the warning color.
-            t(disponible, TextRenderer.MeasureText(disponible, f).Width > x ? Font : f, 0, H + 10, x, deficit ? Vista.C(luz ? 0xB31946 : 0xFF8CA5, 255) : texto);
-            t("Pagado", small, 0, H * 3 + 10, x / 2, Vista.C(luz ? 0x007152 : 0x58EFC6, 255));
-            t("Pendiente", small, x / 2, H * 3 + 10, x / 2, Vista.C(luz ? 0x884400 : 0xFFC467, 255));
-            t(pagado, TextRenderer.MeasureText(pagado, Font).Width > x / 2 ? small : Font, 0, H * 4 + 10, x / 2, texto);
-            t(pendiente, TextRenderer.MeasureText(pendiente, Font).Width > x / 2 ? small : Font, x / 2, H * 4 + 10, x / 2, texto);
-            t(nota, small, 0, H * 6 + 3, x, muted);
+            t(disponible, TextRenderer.MeasureText(disponible, f).Width > w ? Font : f, 0, H + 10, w, deficit ? Vista.C(luz ? 0xB31946 : 0xFF8CA5, 255) : texto);
+            t("Pagado", small, 0, H * 3 + 10, w / 2, Vista.C(luz ? 0x007152 : 0x58EFC6, 255));
+            t("Pendiente", small, w / 2, H * 3 + 10, w / 2, Vista.C(luz ? 0x884400 : 0xFFC467, 255));
+            t(pagado, TextRenderer.MeasureText(pagado, Font).Width > w / 2 ? small : Font, 0, H * 4 + 10, w / 2, texto);
+            t(pendiente, TextRenderer.MeasureText(pendiente, Font).Width > w / 2 ? small : Font, w / 2, H * 4 + 10, w / 2, texto);
+            t(nota, small, 0, H * 6 + 3, w, muted);
         };
         return (d, a, b, neg, n) =>
         {
@@ -525,14 +525,14 @@ internal class Dialogo : Form
             // El catálogo ordena alfabéticamente, así que localizar el servicio guardado por la clave
             // estable no depende de dónde aparezca actualmente en esa lista.
             var servicios = Servicio.Todos.OrderBy(z => z.nombre).ToList();
-            // b is −1 when the stored key is not in the catalog.
-            int b = servicios.FindIndex(z => z.clave == p.servicio);
+            // guardado is −1 when the stored key is not in the catalog.
+            int guardado = servicios.FindIndex(z => z.clave == p.servicio);
             // Items are the generic names followed by the sorted service names. Index 8 means the
             // imported picture and index 9 or more means servicios[k − 9]. The start is the
             // picture if one exists, else the saved service, else the stored icon number.
             var icon = d.Combo("Icono · escribe para buscar",
                 Servicio.Genericos.Concat(servicios.Select(z => z.nombre)).ToArray(),
-                p.imagen != null ? 8 : (b >= 0 ? b + 9 : p.icono), false, true);
+                p.imagen != null ? 8 : (guardado >= 0 ? guardado + 9 : p.icono), false, true);
             icon.AutoCompleteSource = AutoCompleteSource.ListItems;
             icon.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
             icon.DrawMode = DrawMode.OwnerDrawFixed;
