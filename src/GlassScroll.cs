@@ -144,13 +144,13 @@ internal class GlassScroll : Superficie, IMessageFilter
             && !viewport.Contains(target))) return false;
         // The signed high word of WParam holds the wheel delta, 120 per notch: one notch toward
         // the user (-120) with 3 lines and a 15-pixel font scrolls 45 pixels down.
-        int turns = (short)((m.WParam.ToInt64() >> 16) & 0xFFFF);
+        int delta = (short)((m.WParam.ToInt64() >> 16) & 0xFFFF);
         int lines = SystemInformation.MouseWheelScrollLines;
         // When the system is set to scroll 0 lines, the wheel is consumed without moving.
         if (lines == 0) return true;
         /* For -1, native operating-system convention scrolls one
            screen height; do not change the user's signed direction. */
-        ScrollTo(offset - (int)((turns / 120.0)
+        ScrollTo(offset - (int)((delta / 120.0)
             * (lines < 0 ? viewport.Height
                : Math.Max(1, lines) * Math.Max(14, content.Font.Height))));
         return true;

@@ -165,7 +165,7 @@ internal class GlassSlider : Control
         // Inverse of the thumb position in OnPaint: with Width 200 and Pad 16, Range is 168, and x
         // = 100 gives 85 * 84 / 168 = 42.5, which Math.Round turns into 42; points left of Pad
         // give negative values that the setter clamps to Minimum.
-        Value = Minimum + (int)Math.Round((double)((Maximum - Minimum) * (x - Pad) / Range));
+        Value = Minimum + (int)Math.Round((Maximum - Minimum) * (x - Pad) / Range);
     }
     protected override void OnPaint(PaintEventArgs e)
     {
