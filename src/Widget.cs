@@ -251,7 +251,7 @@ class Widget : Form {
             d.Rotulo("Ingresos del mes", false); var ingreso = d.Poner(new NumericUpDown { DecimalPlaces = 2, Maximum = 999999999999, ThousandsSeparator = true });
             d.Rotulo("Tasa de cambio · RD$ por USD", false); var tasa = d.Poner(new NumericUpDown { DecimalPlaces = 4, Maximum = 99999, Increment = .0001M });
             var cambio = d.Poner(new Label { Height = d.Font.Height * 2 });
-            var titulo = d.Eleccion("Detalle del mes", new[] { "Calendario de vencimientos", "Movimientos", "Tarjetas", "Suscripciones activas" }, 0);
+            var modo = d.Eleccion("Detalle del mes", new[] { "Calendario de vencimientos", "Movimientos", "Tarjetas", "Suscripciones activas" }, 0);
             var detalle = d.Poner(new ListBox { Height = d.Font.Height * 7, HorizontalScrollbar = true });
             string clave = "", m = "";
             decimal pagado = 0, pendiente = 0;
@@ -275,8 +275,8 @@ class Widget : Form {
                 DateTime ini = d.Mes, fin = ini.AddMonths(1);
                 // Index 1 lists this month's payments and partial payments. Characters 8–9 of
                 // momento are taken as the day.
-                if (titulo.SelectedIndex == 1) foreach (Registro x in s.Movimientos(ini).Where(t => t.antes.moneda == m)) detalle.Items.Add(x.momento.Substring(8, 2) + "  " + (x.parcial ? "Abono · " : "") + x.antes.nombre + " · " + x.Monto());
-                else if (titulo.SelectedIndex == 3) {
+                if (modo.SelectedIndex == 1) foreach (Registro x in s.Movimientos(ini).Where(t => t.antes.moneda == m)) detalle.Items.Add(x.momento.Substring(8, 2) + "  " + (x.parcial ? "Abono · " : "") + x.antes.nombre + " · " + x.Monto());
+                else if (modo.SelectedIndex == 3) {
                     decimal mensual = 0;
                     // Active subscriptions are listed and converted to a monthly estimate with a
                     // yearly factor chosen by the position of repeticion in Pago.Frec, divided by
@@ -289,11 +289,11 @@ class Widget : Form {
                 } else {
                     // The calendar view (index 0) also shows cycles already fully paid whose due
                     // date falls inside [ini, fin).
-                    if (titulo.SelectedIndex == 0) foreach (Registro x in s.historial.Where(t => !t.parcial && t.antes.moneda == m && t.antes.Vence() >= ini && t.antes.Vence() < fin)) detalle.Items.Add(x.antes.fecha.Substring(8) + "  " + x.antes.nombre + " · pagado");
+                    if (modo.SelectedIndex == 0) foreach (Registro x in s.historial.Where(t => !t.parcial && t.antes.moneda == m && t.antes.Vence() >= ini && t.antes.Vence() < fin)) detalle.Items.Add(x.antes.fecha.Substring(8) + "  " + x.antes.nombre + " · pagado");
                     // Index 0 lists every pending agenda item, and index 2 only card items (corte
                     // > 0). The remaining minimum is floored at 0, so minimo 1,500 with abonos
                     // 2,000 shows 0.
-                    foreach (Pago x in s.Agenda(ini).Where(t => t.moneda == m && (titulo.SelectedIndex == 0 || t.corte > 0)).OrderBy(t => t.fecha)) detalle.Items.Add(x.fecha.Substring(8) + "  " + x.nombre + " · " + (x.Saldo == null ? "sin importe" : x.Monto()) + (x.corte > 0 ? " · " + x.ultimos + " · corte " + x.Corte().ToString("dd/MM") + " · mínimo " + dinero(Math.Max(0, x.minimo - x.abonos)) : ""));
+                    foreach (Pago x in s.Agenda(ini).Where(t => t.moneda == m && (modo.SelectedIndex == 0 || t.corte > 0)).OrderBy(t => t.fecha)) detalle.Items.Add(x.fecha.Substring(8) + "  " + x.nombre + " · " + (x.Saldo == null ? "sin importe" : x.Monto()) + (x.corte > 0 ? " · " + x.ultimos + " · corte " + x.Corte().ToString("dd/MM") + " · mínimo " + dinero(Math.Max(0, x.minimo - x.abonos)) : ""));
                 }
                 // A placeholder line guarantees the list is never empty, which the Max call below
                 // needs.
@@ -313,7 +313,7 @@ class Widget : Form {
                 ingreso.Value = x == null ? 0 : x.ingreso; tasa.Enabled = m == "DOP" || m == "USD"; tasa.Value = x == null ? 0 : x.tasa;
                 saldo(); listar();
             };
-            ingreso.ValueChanged += (o, e) => saldo(); tasa.ValueChanged += (o, e) => saldo(); div.SelectedIndexChanged += (o, e) => cargar(); titulo.SelectedIndexChanged += (o, e) => listar();
+            ingreso.ValueChanged += (o, e) => saldo(); tasa.ValueChanged += (o, e) => saldo(); div.SelectedIndexChanged += (o, e) => cargar(); modo.SelectedIndexChanged += (o, e) => listar();
             d.Rotulo("Guarda antes de cambiar de mes o moneda.", false);
             // Writes a semicolon-separated file in UTF-8 with a BOM: first the month's payments
             // and partial payments, then still-pending agenda items, all filtered to the current
