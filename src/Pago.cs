@@ -4,7 +4,8 @@
  * is one cycle at a time: paying it moves fecha to the next due date (see Datos.Pagar), and inicio
  * marks where the current cycle began, which the progress bar measures from. avisos holds one bit
  * per notice (7, 3 and 1 days before, the due day, overdue); Clave names the notice that is due
- * now, avisado the last one shown, and pospuesto the moment a postponed notice comes back.
+ * now, avisado the last one shown, and pospuesto the moment a postponed notice comes back. Corte()
+ * and Imagen() stay internal: the serializer matches keys to public members ignoring case.
  */
 using System;
 using System.Drawing;
@@ -66,7 +67,7 @@ public class Pago
     /// The card's cut date for this cycle: the last day numbered corte on or before the due date,
     /// moved to the month's last day in shorter months.
     /// </summary>
-    public DateTime Corte()
+    internal DateTime Corte()
     {
         DateTime v = Vence();
         for (int i = 0; ; i--)
@@ -109,7 +110,7 @@ public class Pago
 
     public void Aplazar(DateTime ahora) { pospuesto = Momento(ahora.AddHours(1)); }
 
-    public Bitmap Imagen()
+    internal Bitmap Imagen()
     {
         using (var m = new MemoryStream(Convert.FromBase64String(imagen)))
         using (var i = Image.FromStream(m)) return new Bitmap(i);

@@ -129,6 +129,7 @@ public class DatosTests
         s.tema = "oscuro";
         s.presupuestos.Add(new Presupuesto { mes = "2027-01", moneda = "DOP", ingreso = 5000.5m, tasa = 58 });
         s.Pagar(luz, Hoy);
+        s.recordatorios.Add(new Pago { nombre = "Visa", fecha = "2027-01-25", corte = 20, ultimos = "4321", imagen = "iVBORw0KGgo=" });
         s.Guardar(ruta);
         s.Guardar(ruta);
         Datos d = Datos.Leer(ruta);
@@ -137,6 +138,8 @@ public class DatosTests
         Assert.AreEqual("2027-02-28", d.recordatorios[0].fecha);
         Assert.AreEqual(100, d.historial[0].Valor);
         Assert.AreEqual("2027-01-31", d.historial[0].antes.fecha);
+        Assert.AreEqual(20, d.recordatorios[1].corte);
+        Assert.AreEqual("iVBORw0KGgo=", d.recordatorios[1].imagen);
         Presupuesto b = d.presupuestos.Find(q => q.mes == "2027-01" && q.moneda == "DOP");
         Assert.AreEqual(5000.5m, b.ingreso);
         Assert.IsNotNull(d.Reversible(d.historial[0]));
